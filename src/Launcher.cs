@@ -13,7 +13,7 @@ using System.Windows.Forms;
 
 static class Launcher
 {
-    private const string ManifestUrl = "https://downloads.example/client/manifest2.json";
+    private static readonly string ManifestUrl = Environment.GetEnvironmentVariable("TELVITO_MANIFEST_URL") ?? "https://downloads.example/client/manifest2.json";
     private const string GameExe = "TelviTo.exe";
     private const string InstalledList = "installed.txt";
     private const int Attempts = 3;
