@@ -66,8 +66,8 @@ public static class DownloadSite
         return item;
     }
 
-    // Serves the files below shelf until the listener is stopped; a file that isn't there is a 404.
-    public static HttpListener Serve(int port, string shelf)
+    // Serves the files below shelf on a background thread; a file that isn't there is a 404.
+    public static void Serve(int port, string shelf)
     {
         HttpListener listener = new HttpListener();
         listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
@@ -99,6 +99,5 @@ public static class DownloadSite
         });
         worker.IsBackground = true;
         worker.Start();
-        return listener;
     }
 }
