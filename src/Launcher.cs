@@ -332,10 +332,10 @@ static class Launcher
 
         if (need.Count == 0)
         {
-            // Nothing needs fetching, but the list is still updated to the new version so later
-            // runs go back to the size-only check.
-            if (rememberedVersion != version) { WriteList(listPath, version, files); }
-            return;
+            // Nothing needs fetching. A new version still goes on below, which installs nothing but
+            // removes what the last version left behind and updates the list, so later runs go back
+            // to the size-only check.
+            if (rememberedVersion == version) { return; }
         }
 
         // Stage the new files beside the game, then put them in place.

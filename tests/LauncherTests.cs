@@ -77,6 +77,13 @@ public class LauncherTests : IDisposable
         Assert.Equal("the game's own", Installed("save.txt"));
         Assert.Equal(new[] { "2", "TelviTo.exe", "a.txt" }, File.ReadAllLines(Path.Combine(gameDir, "installed.txt")));
         Assert.Equal("", Started(gameDir));
+
+        // A version that only drops a file fetches nothing, and still removes it.
+        Publish("3", null);
+        Run(LauncherExe, SiteUrl);
+
+        Assert.False(File.Exists(Path.Combine(gameDir, "a.txt")));
+        Assert.Equal(new[] { "3", "TelviTo.exe" }, File.ReadAllLines(Path.Combine(gameDir, "installed.txt")));
     }
 
     [Fact]
