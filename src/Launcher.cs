@@ -349,8 +349,8 @@ static class Launcher
         string label = (rememberedVersion.Length == 0 ? "Downloading the game" : "Updating");
         foreach (Entry entry in need)
         {
-            string res = Path.Combine(staging, entry.Path);
-            Directory.CreateDirectory(Path.GetDirectoryName(res));
+            string staged = Path.Combine(staging, entry.Path);
+            Directory.CreateDirectory(Path.GetDirectoryName(staged));
             long before = done;
 
             Exception lastTrouble = null;
@@ -362,13 +362,13 @@ static class Launcher
                     // Each attempt restarts the count from the total before this file, so a failed
                     // partial download is not counted twice.
                     done = before;
-                    DownloadFile(FileUrl(entry.Sha256), res, delegate(long bytes)
+                    DownloadFile(FileUrl(entry.Sha256), staged, delegate(long bytes)
                     {
                         done = before + bytes;
                         string text = label + " (" + Megabytes(done) + " of " + Megabytes(total) + " MB)";
                         Say(text, total > 0 ? (double)done / total : 1);
                     });
-                    if (Hash(res) != entry.Sha256) { throw new Exception(entry.Path + " came damaged"); }
+                    if (Hash(staged) != entry.Sha256) { throw new Exception(entry.Path + " came damaged"); }
                     got = true;
                 }
                 catch (Exception exc)
