@@ -189,9 +189,8 @@ static class Launcher
         version = Convert.ToString(doc["version"]);
 
         List<Entry> files = new List<Entry>();
-        foreach (object thing in (System.Collections.IEnumerable)doc["files"])
+        foreach (Dictionary<string, object> item in (System.Collections.IEnumerable)doc["files"])
         {
-            Dictionary<string, object> item = (Dictionary<string, object>)thing;
             Entry entry = new Entry();
             // Forward slashes become backslashes so entries compare equal to the lines stored in
             // the installed list.
