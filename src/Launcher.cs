@@ -215,11 +215,11 @@ static class Launcher
         object launcherThing;
         if (doc.TryGetValue("launcher", out launcherThing) && launcherThing is Dictionary<string, object>)
         {
-            Dictionary<string, object> ldoc = (Dictionary<string, object>)launcherThing;
+            Dictionary<string, object> launcherDoc = (Dictionary<string, object>)launcherThing;
             Entry entry = new Entry();
             entry.Path = GameExe;
-            entry.Sha256 = Convert.ToString(ldoc["sha256"]).ToLowerInvariant();
-            entry.Size = Convert.ToInt64(ldoc["size"]);
+            entry.Sha256 = Convert.ToString(launcherDoc["sha256"]).ToLowerInvariant();
+            entry.Size = Convert.ToInt64(launcherDoc["size"]);
             // A launcher hash that is not 64 characters just means no self-update, not a failed
             // manifest.
             if (entry.Sha256.Length == 64) { launcherEntry = entry; }
