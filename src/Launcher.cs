@@ -95,7 +95,7 @@ static class Launcher
                 {
                     // Progress runs from 0 to 1 and is clamped to the bar's 0–1000, so 0.4567
                     // gives 456. A negative value leaves the bar unchanged.
-                    bar.Value = Math.Max(0, Math.Min(1000, (int)(progress * 1000)));
+                    bar.Value = Math.Max(0, Math.Min(bar.Maximum, (int)(progress * bar.Maximum)));
                 }
             });
         }
