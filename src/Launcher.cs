@@ -329,13 +329,10 @@ static class Launcher
             if (!present) { need.Add(entry); total += entry.Size; }
         }
 
-        if (need.Count == 0)
-        {
-            // Nothing needs fetching. A new version still goes on below, which installs nothing but
-            // removes what the last version left behind and updates the list, so later runs go back
-            // to the size-only check.
-            if (rememberedVersion == version) { return; }
-        }
+        // With nothing to fetch, only the same version stops here. A new version goes on below,
+        // which installs nothing but removes what the last version left behind and updates the
+        // list, so later runs go back to the size-only check.
+        if (need.Count == 0 && rememberedVersion == version) { return; }
 
         // Stage the new files beside the game, then put them in place.
         string staging = Path.Combine(gameDir, ".update");
